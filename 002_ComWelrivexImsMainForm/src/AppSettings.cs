@@ -1,4 +1,6 @@
+using System;
 using System.Configuration;
+using System.Reflection;
 
 namespace Com.Welrivex.Ims.MainForm
 {
@@ -199,6 +201,19 @@ namespace Com.Welrivex.Ims.MainForm
             // Without the refresh, ConfigurationManager.AppSettings keeps its cached values, and
             // Load returns the old ones until restart.
             ConfigurationManager.RefreshSection("appSettings");
+            RefreshOnMono();
+        }
+
+        /// <summary>
+        /// Mono 的 RefreshSection 不清除已缓存的配置：换用新的配置系统实例，下次读取时重新打开配置文件。
+        /// .NET Framework 上不做任何事。
+        /// </summary>
+        internal static void RefreshOnMono()
+        {
+            if (Type.GetType("Mono.Runtime") == null) return;
+            FieldInfo field = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            Type type = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+            if (field != null && type != null) field.SetValue(null, Activator.CreateInstance(type, true));
         }
     }
 }
