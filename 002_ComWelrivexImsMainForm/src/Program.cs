@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -8,6 +10,26 @@ namespace Com.Welrivex.Ims.MainForm
     {
         private const string MutexName = "Com.Welrivex.Ims.MainForm.exe";
 
+        /// <summary>Mono 上的单实例锁文件，进程结束时随之释放。</summary>
+        private static FileStream _lockFile;
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int flock(int fd, int operation);
+
+        /// <summary>
+        /// Mono 的命名互斥体不跨进程，另用临时目录下锁文件的 flock 排他锁保证只运行一个实例；
+        /// .NET Framework 上直接返回 true。
+        /// </summary>
+        private static bool LockOnMono()
+        {
+            if (Type.GetType("Mono.Runtime") == null) return true;
+            const int LockExclusive = 2;
+            const int LockNonBlocking = 4;
+            _lockFile = new FileStream(Path.Combine(Path.GetTempPath(), MutexName + ".lock"),
+                FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            return flock(_lockFile.SafeFileHandle.DangerousGetHandle().ToInt32(), LockExclusive | LockNonBlocking) == 0;
+        }
+
         [STAThread]
         private static void Main()
         {
@@ -16,7 +38,7 @@ namespace Com.Welrivex.Ims.MainForm
             // and the process exits before any UI is set up.
             using (var mutex = new Mutex(true, MutexName, out createdNew))
             {
-                if (!createdNew)
+                if (!createdNew || !LockOnMono())
                 {
                     MessageBox.Show("生产任务管理系统已经在运行，请不要重复启动。", "系统提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
