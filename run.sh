@@ -38,6 +38,8 @@ dotnet build ComWelrivexIms.slnx -nologo -v q
 if [ "$mode" = test ]; then
   xvfb-run -a dotnet test ComWelrivexIms.slnx --no-build -nologo
 else
+  # Mono 的 XIM 输入在输入中文时可能在 Xutf8LookupString 中崩溃（SIGSEGV），关闭 XIM 后不再出现
+  export MONO_WINFORMS_XIM_STYLE=disabled
   python3 stubs/ims_stub.py &
   stub=$!
   trap 'kill "$stub" 2>/dev/null || true' EXIT

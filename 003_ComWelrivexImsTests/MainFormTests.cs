@@ -170,6 +170,16 @@ namespace ComWelrivexImsTests
             Assert.Equal(7, row.Cells["CompletedQty"].Value);
             Assert.Equal(7, Db.Repo.GetById(open.Id).CompletedQty);
 
+            _messages.Clear();
+            form._grid.CurrentCell = row.Cells["CompletedQty"];
+            form._grid.BeginEdit(false);
+            form._grid.EditingControl.Text = "abc";
+            form._grid.EndEdit();
+            Assert.Equal("完成数量必须是 0 或以上的整数。", _messages.Single());
+            Assert.False(form._grid.IsCurrentCellInEditMode);
+            Assert.Equal(7, row.Cells["CompletedQty"].Value);
+            Assert.Equal(7, Db.Repo.GetById(open.Id).CompletedQty);
+
             DataGridViewRow frozen = form._grid.Rows.Cast<DataGridViewRow>().Single(r => r != row);
             Assert.True(frozen.Cells["CompletedQty"].ReadOnly);
             Db.Repo.UpdateSubmit(open.Id, ImsTaskRepo.SubmitDone, ImsTaskRepo.SubmitSucceeded, "", "", "");

@@ -116,6 +116,7 @@ namespace Com.Welrivex.Ims.MainForm
             _grid.Columns.AddRange(idCol, nameCol, widthCol, visibleCol);
             _grid.CurrentCellDirtyStateChanged += Grid_CurrentCellDirtyStateChanged;
             _grid.CellMouseDown += Grid_CellMouseDown;
+            _grid.MouseDown += Grid_MouseDown;
             _grid.RowPostPaint += Grid_RowPostPaint;
             _grid.DragOver += Grid_DragOver;
             _grid.DragDrop += Grid_DragDrop;
@@ -251,6 +252,20 @@ namespace Com.Welrivex.Ims.MainForm
                 // The payload is the boxed source row index. DoDragDrop returns only after the
                 // drop ends.
                 _grid.DoDragDrop(e.RowIndex, DragDropEffects.Move);
+            }
+        }
+
+        /// <summary>
+        /// Mono 的 DataGridView 在行首按下时不引发 CellMouseDown，在这里按命中位置发起同样的拖动；
+        /// .NET Framework 上不做任何事。
+        /// </summary>
+        private void Grid_MouseDown(object sender, MouseEventArgs e)
+        {
+            if (Type.GetType("Mono.Runtime") == null || e.Button != MouseButtons.Left) return;
+            var hit = _grid.HitTest(e.X, e.Y);
+            if (hit.Type == DataGridViewHitTestType.RowHeader && hit.RowIndex >= 0)
+            {
+                _grid.DoDragDrop(hit.RowIndex, DragDropEffects.Move);
             }
         }
 
