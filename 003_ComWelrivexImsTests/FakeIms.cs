@@ -32,6 +32,8 @@ namespace ComWelrivexImsTests
         public int RejectTokens;
         /// <summary>加到声明的 total 上。</summary>
         public int TotalOffset;
+        /// <summary>第几次完成提交（从 1 数起）回 500，0 为不注入。</summary>
+        public int FailCompleteBatch;
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly HashSet<string> _tokens = new HashSet<string>();
@@ -150,6 +152,11 @@ namespace ComWelrivexImsTests
             }
             List<CompleteItem> items = body["items"].ToObject<List<CompleteItem>>();
             CompleteBatchSizes.Add(items.Count);
+            if (CompleteBatchSizes.Count == FailCompleteBatch)
+            {
+                status = 500;
+                return null;
+            }
             CompleteResult complete = new CompleteResult { Items = new List<CompleteItemResult>() };
             foreach (CompleteItem item in items)
             {

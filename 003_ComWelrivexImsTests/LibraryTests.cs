@@ -187,12 +187,20 @@ namespace ComWelrivexImsTests
                 ScheduleRecord line = FakeIms.Line("PO1", "L1", 1000);
                 ims.Records.Add(line);
                 List<CompleteItem> items = Enumerable.Range(0, 250).Select(i => CompleteItem.FromSchedule(line, 1, null)).ToList();
-                ImsResult<CompleteResult> result = new ImsProductionClient(FakeIms.Options()).SubmitComplete(items);
+                ImsProductionClient client = new ImsProductionClient(FakeIms.Options());
+                ImsResult<CompleteResult> result = client.SubmitComplete(items);
                 Assert.True(result.Success, result.ToString());
                 Assert.Equal(new[] { 100, 100, 50 }, ims.CompleteBatchSizes);
                 Assert.Equal(250, result.Data.SuccessCount);
                 Assert.Equal(250, result.Data.Items.Count);
                 Assert.Equal(750, line.RemainingQty);
+
+                ims.FailCompleteBatch = 5;
+                ImsResult<CompleteResult> partial = client.SubmitComplete(items.GetRange(0, 150));
+                Assert.False(partial.Success);
+                Assert.Equal(500, partial.HttpStatusCode);
+                Assert.Equal(100, partial.Data.SuccessCount);
+                Assert.Equal(100, partial.Data.Items.Count);
             }
         }
 

@@ -234,6 +234,26 @@ namespace ComWelrivexImsTests
         }
 
         [Fact]
+        public void Submit_KeepsResultsOfBatchesSentBeforeAFailure()
+        {
+            using (FakeIms ims = new FakeIms())
+            {
+                List<ImsTaskEntity> tasks = Enumerable.Range(1, 101).Select(i => Db.Task("L" + i)).ToList();
+                tasks.ForEach(t => { t.CompletedQty = 1; ims.Records.Add(FakeIms.Line("PO1", t.PlanLineId, 10)); });
+                Db.Repo.AddRange(tasks);
+                ims.FailCompleteBatch = 2;
+                MainWindow form = Open();
+                form._grid.SelectAll();
+                Click(form, "提交完成");
+                Assert.Equal(new[] { 100, 1 }, ims.CompleteBatchSizes);
+                List<ImsTaskEntity> stored = Db.Repo.GetAll();
+                Assert.Equal(100, stored.Count(t => t.SubmitState == ImsTaskRepo.SubmitDone && t.SubmitFailState == ImsTaskRepo.SubmitSucceeded));
+                Assert.Equal(1, stored.Count(t => t.SubmitState == ImsTaskRepo.SubmitNone && t.SubmitFailState == ImsTaskRepo.SubmitFailed));
+                form.Close();
+            }
+        }
+
+        [Fact]
         public void Delete_RemovesSelectedTaskOnlyAfterConfirmation()
         {
             ImsTaskEntity task = Db.Task("L1");

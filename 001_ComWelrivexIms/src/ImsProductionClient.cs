@@ -243,7 +243,7 @@ namespace Com.Welrivex.Ims
         /// <summary>
         /// 提交生产完成明细（POST /completeDetails）。
         /// 应先调用 QuerySchedulePage 或 QueryAllSchedule 取得最新明细，确保每条提交的 detailVersion 仍然有效。
-        /// 超过 100 条时自动分批提交并合并结果。
+        /// 超过 100 条时自动分批提交并合并结果；某批失败时返回失败，Data 中为此前各批已提交的结果。
         /// </summary>
         /// <param name="items">完成明细</param>
         public ImsResult<CompleteResult> SubmitComplete(List<CompleteItem> items)
@@ -262,7 +262,9 @@ namespace Com.Welrivex.Ims
                 ImsResult<CompleteResult> part = SubmitCompleteBatch(batch);
                 if (!part.Success)
                 {
-                    return ImsResult<CompleteResult>.Fail(part.Message, part.HttpStatusCode, part.ErrorCode);
+                    ImsResult<CompleteResult> failed = ImsResult<CompleteResult>.Fail(part.Message, part.HttpStatusCode, part.ErrorCode);
+                    failed.Data = merged;
+                    return failed;
                 }
                 merged.SuccessCount += part.Data.SuccessCount;
                 merged.FailedCount += part.Data.FailedCount;
