@@ -29,7 +29,7 @@ GRANT ALL ON ims_prod.* TO 'ims'@'localhost', 'ims'@'127.0.0.1';
 GRANT ALL ON ims_test.* TO 'ims'@'localhost', 'ims'@'127.0.0.1';
 SQL
 for db in ims_dev ims_prod ims_test; do
-  mysql -uroot "$db" < 002_ComWelrivexImsMainForm/sql/imstask.sql
+  mysql -uroot "$db" < Com.Welrivex.Ims.MainForm/sql/imstask.sql
 done
 
 export LANG=zh_CN.UTF-8
@@ -43,5 +43,5 @@ else
   python3 stubs/ims_stub.py &
   stub=$!
   trap 'kill "$stub" 2>/dev/null || true' EXIT
-  mono 002_ComWelrivexImsMainForm/bin/Debug/net48/Com.Welrivex.Ims.MainForm.exe
+  mono Com.Welrivex.Ims.MainForm/bin/Debug/net48/Com.Welrivex.Ims.MainForm.exe
 fi
