@@ -75,7 +75,7 @@ namespace Com.Welrivex.Ims.MainForm
         /// </summary>
         public static string SysRunModel => GetString(KeySysRunModel, "开发");
 
-        /// <summary>当前模式对应的数据库连接名（开发model -> Dev，生产model -> Prod）。</summary>
+        /// <summary>当前模式对应的数据库连接名（开发模式 -> Dev，生产模式 -> Prod）。</summary>
         public static string ConnectionName => SysRunModel == "生产" ? "Prod" : "Dev";
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace Com.Welrivex.Ims.MainForm
                 CompleteUrl = GetString(KeyCompleteUrl, DefaultCompleteUrl),
                 RequestTimeoutMs = GetInt(KeyRequestTimeoutMs, 30000, 1000, 600000),
                 TokenRefreshAheadSeconds = GetInt(KeyTokenRefreshAheadSeconds, 300, 0, 86400),
-                PageSize = GetInt(KeyPageSize, 50, 1, 1000),
+                PageSize = GetInt(KeyPageSize, 50, ImsProductionClient.MinSchedulePageSize, ImsProductionClient.MaxSchedulePageSize),
                 PollSeconds = GetInt(KeyPollSeconds, 30, 5, 3600),
                 AutoSubmit = GetBool(KeyAutoSubmit, true),
                 ConfirmMissingFields = GetBool(KeyConfirmMissingFields, false),

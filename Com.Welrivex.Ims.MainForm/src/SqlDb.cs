@@ -6,7 +6,7 @@ namespace Com.Welrivex.Ims.MainForm
 {
     internal static class SqlDb
     {
-        /// <summary>开发 model 走 Dev 连接，生产 model 走 Prod 连接。</summary>
+        /// <summary>开发模式走 Dev 连接，生产模式走 Prod 连接。</summary>
         public static SqlMdHelper Create()
         {
             return SqlMdHelper.Create(AppSettings.ConnectionName);

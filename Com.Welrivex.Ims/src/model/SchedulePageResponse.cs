@@ -201,18 +201,18 @@ namespace Com.Welrivex.Ims.model
                 // Only null counts as missing, so an empty list means every checked field was
                 // present. Width2, the reinforcement fields and the rock wool fields are never
                 // checked.
-                if (Thickness == null) missing.Add($"成品厚度(thickness)");
-                if (Width1 == null) missing.Add($"宽度1(width1)");
-                if (Length == null) missing.Add($"长度(length)");
+                if (Thickness == null) missing.Add("成品厚度(thickness)");
+                if (Width1 == null) missing.Add("宽度1(width1)");
+                if (Length == null) missing.Add("长度(length)");
                 // The steel coil fields use IsNullOrEmpty, so an empty string counts as missing.
                 // The glass magnesium strings below are tested only for null, so an empty string
                 // passes there.
-                if (string.IsNullOrEmpty(SteelCoilA)) missing.Add($"上面板材质(steelCoilA)");
-                if (string.IsNullOrEmpty(SteelCoilB)) missing.Add($"下面板材质(steelCoilB)");
-                if (HasMaleGroove == null) missing.Add($"是否有公槽(hasMaleGroove)");
-                if (BottomGlassMagnesium == null) missing.Add($"底玻镁(bottomGlassMagnesium)");
-                if (TopGlassMagnesium == null) missing.Add($"面玻镁(topGlassMagnesium)");
-                if (NoGlassMagnesium == null) missing.Add($"是否无玻镁(noGlassMagnesium)");
+                if (string.IsNullOrEmpty(SteelCoilA)) missing.Add("上面板材质(steelCoilA)");
+                if (string.IsNullOrEmpty(SteelCoilB)) missing.Add("下面板材质(steelCoilB)");
+                if (HasMaleGroove == null) missing.Add("是否有公槽(hasMaleGroove)");
+                if (BottomGlassMagnesium == null) missing.Add("底玻镁(bottomGlassMagnesium)");
+                if (TopGlassMagnesium == null) missing.Add("面玻镁(topGlassMagnesium)");
+                if (NoGlassMagnesium == null) missing.Add("是否无玻镁(noGlassMagnesium)");
                 return missing;
             }
         }
